@@ -214,7 +214,7 @@ namespace Torritix.TechHub.Plugins
                         await UiEngineInterfaceProxy.GetTestErrorCodes();
                     }
 
-                    TouchPadDiagWrapper.RunAsync(itemId, diagnosticType.ToString(), (cbd) =>
+                    TouchPadDiagWrapper.RunAsync(GetItemIdMappedValue(itemId), diagnosticType.ToString(), (cbd) =>
                     {
                         percentProgress = cbd.PercentageComplete;
                         progressData.Progress = cbd.PercentageComplete;
