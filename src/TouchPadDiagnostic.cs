@@ -20,10 +20,10 @@ using Utilities;
 
 namespace Torritix.TechHub.Plugins
 {
-    [Plugin("{fcdee1a1-ebfd-4798-a79a-34df0ba1e59a}",
-        "TouchPad Diagnostics Plugin",
-        Version = "1.0.0.0",
-        Description = "Run TouchPad diagnostic test")]
+    [Plugin(Id,
+        Name,
+        Version = Version,
+        Description = Description)]
     public class TouchPadDiagnostic : BaseDiagnosticPlugin
     {
         internal const string ErrorMessage = "Failure during TouchPad diagnostics";
