@@ -180,8 +180,6 @@ namespace Torritix.TechHub.Plugins
             };
             return await Task.Run(async () =>
             {
-                var percentProgress = 0f;
-
                 // Cancelling the caller's token sets the wrapper's cancel flag; disposing the
                 // registration at the end of the lambda stops a later cancellation from touching
                 // the wrapper.
@@ -197,7 +195,6 @@ namespace Torritix.TechHub.Plugins
                     progress?.Report(progressData.Clone());
                     _log.Debug($"{nameof(TouchPadDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {progressData.OverallProgress}% done");
 
-                    List<string> TouchpadCommands = new List<string>();
                     string testResult = string.Empty;
 
                     if (UiEngineInterfaceProxy != null)
@@ -216,7 +213,6 @@ namespace Torritix.TechHub.Plugins
 
                     TouchPadDiagWrapper.RunAsync(GetItemIdMappedValue(itemId), diagnosticType.ToString(), (cbd) =>
                     {
-                        percentProgress = cbd.PercentageComplete;
                         progressData.Progress = cbd.PercentageComplete;
                         progress?.Report(progressData.Clone());
                     });
