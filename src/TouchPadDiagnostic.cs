@@ -237,7 +237,7 @@ namespace Torritix.TechHub.Plugins
                     // Computes overall progress from this device's position, so device 2 of 3
                     // gives (int)(0.6667 * 100) = 66; the truncation of the double product can
                     // leave the last device short of 100, which the next check corrects.
-                    progressData.OverallProgress = (int)((double)deviceIndex * 1 / totalDeviceCount * 100);
+                    progressData.OverallProgress = (int)((double)deviceIndex / totalDeviceCount * 100);
                     progressData.IsDiagnosticCompleted = true;
                     if (deviceIndex == totalDeviceCount && progressData.OverallProgress != 100)
                         progressData.OverallProgress = 100;
