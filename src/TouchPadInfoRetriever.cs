@@ -129,7 +129,7 @@ public class TouchPadInfoRetriever(IDtpLog log) : DebugExProperty(log), ITouchPa
             touchPadDevices.Add(
                 new TouchPadInfoEx
                 {
-                    ItemId = new string("TouchPad_" + driverInstanceId),
+                    ItemId = "TouchPad_" + driverInstanceId,
                     IsTestable = devices.Count <= 1 || device.DriverProvider.Contains("Microsoft"),
                     CollectionTime = DateTimeOffset.UtcNow,
                     Info = new TouchPadDeviceInfo
