@@ -104,7 +104,7 @@ public class TouchPadInfoRetriever(IDtpLog log) : DebugExProperty(log), ITouchPa
                 // The PS/2 fallback runs only on a laptop chassis; desktops return null because a
                 // PS/2 device there need not be a touchpad.
                 if (IsLaptop())
-                    devices = IsPS2Device(allDevices);
+                    devices = GetPS2Devices(allDevices);
                 else return null;
 
                 if (devices?.Count == 0)
@@ -180,7 +180,7 @@ public class TouchPadInfoRetriever(IDtpLog log) : DebugExProperty(log), ITouchPa
                                     o.HardwareIds.Any(hw => string.Equals(hw, "HID_DEVICE_UP:000D_U:0005", StringComparison.OrdinalIgnoreCase))
                             ).ToList();
     }
-    private static List<DeviceInformation>? IsPS2Device(List<DeviceInformation> devicesInfo)
+    private static List<DeviceInformation>? GetPS2Devices(List<DeviceInformation> devicesInfo)
     {
         return devicesInfo.Where(o =>
                                  o.Name.Contains("PS/2", StringComparison.OrdinalIgnoreCase) ||
