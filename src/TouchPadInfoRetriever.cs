@@ -74,7 +74,7 @@ public class TouchPadInfoRetriever(IDtpLog log) : DebugExProperty(log), ITouchPa
         {
             // Any failure, including cancellation, is logged and turns into an empty list rather
             // than propagating.
-            _log.Error("Failure executing the TouchPad Telemetry Data Collection.")
+            _log.Error(TouchPadDiagnostic.CollectErrorMessage)
                 .Debug(ex, "CollectData");
             return [];
         }
