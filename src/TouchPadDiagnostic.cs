@@ -230,7 +230,7 @@ namespace Torritix.TechHub.Plugins
                     progressData.Result = ResultType.Fail;
                     progressData.ResultKey = GetMappedResultKey(progressData.Result);
                     (result.OverallResult.ResultString, result.OverallResult.Result) = EvaluateOverallResult(new List<string> { progressData.ResultKey });
-                    _log.Error($"{ErrorMessage}").Debug($"TouchPad Diagnostic Failed: {ex.Message}");
+                    _log.Error(ErrorMessage).Debug($"TouchPad Diagnostic Failed: {ex.Message}");
                 }
                 finally
                 {
